@@ -1,0 +1,10 @@
+using System.ComponentModel.Composition;
+using System.Windows.Forms;
+using DevExpress.XtraReports.UI;
+using InventoryPlusPlugIn;
+
+namespace ApartmentSecurityPlugin.Engines
+{
+    /// <summary>Calculation mode for maintenance charge per flat.</summary>
+    public enum MaintenanceCalcMode { Fixed, PerSqFt }
+}
