@@ -1,6 +1,5 @@
 using System.ComponentModel.Composition;
 using System.Windows.Forms;
-using DevExpress.XtraReports.UI;
 using InventoryPlusPlugIn;
 
 namespace ApartmentSecurityPlugin.Engines
