@@ -228,4 +228,33 @@ namespace ApartmentSecurityPlugin.Data
         public long Id { get; set; }
         public string Name { get; set; }
     }
+
+    /// <summary>
+    /// One archive file found by ListArchivedYears: the year taken from its name, the file name and
+    /// its size on disk.
+    /// </summary>
+    public class ArchiveYearInfo
+    {
+        public int Year { get; set; }
+        public string FileName { get; set; }
+        public long SizeBytes { get; set; }
+    }
+
+    /// <summary>
+    /// What ArchiveYearAsync did for one year: the archive file it wrote to, the rows it removed
+    /// from the live tables and the expired media files it deleted.
+    /// </summary>
+    public class ArchiveSummary
+    {
+        public int Year { get; set; }
+        public string ArchivePath { get; set; }
+        public int MovedVisitors { get; set; }
+        public int MovedAttendance { get; set; }
+        public int MovedParcels { get; set; }
+        public int MovedIncidents { get; set; }
+        public int MovedPasses { get; set; }
+        public int MovedComplaints { get; set; }
+        public int MovedPaymentCaptures { get; set; }
+        public int PurgedPhotos { get; set; }
+    }
 }
