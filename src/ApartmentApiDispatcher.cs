@@ -618,7 +618,7 @@ namespace ApartmentSecurityPlugin
                         decimal.TryParse(h.Value<string>("areaSqFt"), NumberStyles.Any, CultureInfo.InvariantCulture, out area);
                         MaintenanceChargeInput input = new MaintenanceChargeInput
                         {
-                            Mode = perSqFt ? MaintenanceCalcMode.PerUnitArea : MaintenanceCalcMode.Flat,
+                            Mode = perSqFt ? MaintenanceCalcMode.PerSqFt : MaintenanceCalcMode.Fixed,
                             AreaSqFt = area,
                             Rate = rate,
                             SinkingFund = sinkingFund,
