@@ -57,6 +57,9 @@ namespace ApartmentSecurityPlugin.Data
 
         // Maintenance & Accounting
         public string MaintenanceCalcMode { get; set; } = "Fixed";
+        // Replace, or Json.NET adds the saved modes to this default list and the list grows with
+        // every save and load.
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> AllowedPaymentModes { get; set; } = new List<string> { "Cash", "UPI", "Bank Transfer", "Cheque" };
         public bool RequireReferenceForNonCash { get; set; } = true;
         public bool AutoPostReceiptsToHost { get; set; } = false;
