@@ -60,6 +60,11 @@ namespace ApartmentSecurityPlugin
         }
 
         private TrayIconManager _trayManager;
+        /// <summary>
+        /// Dashboard pages created by GetView, for SendNotification. Untyped, so that making the
+        /// service never loads the WPF page type.
+        /// </summary>
+        private readonly List<WeakReference> _views = new List<WeakReference>();
         // ── Plugin image (embedded PNG, cached) ─────────────────────────────
         private byte[] _cachedImageBytes;
         /// <summary>
@@ -185,14 +190,14 @@ namespace ApartmentSecurityPlugin
 
         public object GetView()
         {
-            return new ApartmentDashboard { DataContext = this };
+            return TrackView(new ApartmentDashboard { DataContext = this });
         }
 
         public object GetView(dynamic paramIn)
         {
             // Support callers that pass an object bag carrying a TabIndex value.
             param = paramIn;
-            var view = new ApartmentDashboard { DataContext = this };
+            var view = TrackView(new ApartmentDashboard { DataContext = this });
             try
             {
                 if (paramIn != null)
@@ -212,6 +217,38 @@ namespace ApartmentSecurityPlugin
             catch { }
 
             return view;
+        }
+
+        /// <summary>
+        /// Remembers a dashboard page that GetView handed out, weakly, so SendNotification can
+        /// reach it while the host keeps it open without keeping closed pages alive.
+        /// </summary>
+        private ApartmentDashboard TrackView(ApartmentDashboard view)
+        {
+            lock (_views)
+            {
+                _views.RemoveAll(w => !w.IsAlive);
+                _views.Add(new WeakReference(view));
+            }
+            return view;
+        }
+
+        /// <summary>
+        /// "RefreshDashboard" makes every live dashboard page refresh itself on its own dispatcher,
+        /// since the tray menu sends it from the tray thread. Other messages are ignored.
+        /// </summary>
+        public void SendNotification(NotificationMessage<string> message)
+        {
+            if (!string.Equals(message?.Content, "RefreshDashboard", StringComparison.Ordinal)) return;
+            List<ApartmentDashboard> live;
+            lock (_views)
+            {
+                live = _views.Select(w => w.Target as ApartmentDashboard).Where(v => v != null).ToList();
+            }
+            foreach (var view in live)
+            {
+                view.Dispatcher.InvokeAsync(() => view.RefreshAllAsync());
+            }
         }
 
         /// <summary>
