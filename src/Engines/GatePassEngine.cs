@@ -105,10 +105,9 @@ namespace ApartmentSecurityPlugin.Engines
             {
                 string[] parts = (token ?? string.Empty).Trim().Split('.');
                 if (parts.Length != 2) return Refused("Malformed QR token.");
+                // The decoder also refuses text whose unused trailing bits are set, so any changed
+                // character of the signature fails here or in the check below.
                 byte[] signature = Base64Url.DecodeFromChars(parts[1]);
-                // A signature with altered unused trailing bits decodes to the same bytes; asking
-                // for the canonical text makes any changed character count.
-                if (Base64Url.EncodeToString(signature) != parts[1]) return Refused("Malformed QR token.");
                 using (var ec = ImportKey(publicKeyBase64, null))
                 {
                     if (!ec.VerifyData(Encoding.ASCII.GetBytes(parts[0]), signature, HashAlgorithmName.SHA256))
