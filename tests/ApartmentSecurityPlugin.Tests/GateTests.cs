@@ -12,17 +12,8 @@ using Xunit;
 
 namespace ApartmentSecurityPlugin.Tests
 {
-    public class GateTests
+    public class GateTests : CompanyTest
     {
-        private readonly string _company = PluginApi.NewCompany();
-
-        private Task<(int Status, JToken Body)> Call(string command, object args)
-        {
-            var payload = JObject.FromObject(args);
-            payload["companyKey"] = _company;
-            return PluginApi.Call(command, payload);
-        }
-
         private static string ChangeCharAt(string s, int i) => s.Substring(0, i) + (s[i] == 'A' ? 'B' : 'A') + s.Substring(i + 1);
 
         [Fact]
@@ -81,7 +72,7 @@ namespace ApartmentSecurityPlugin.Tests
         [Fact]
         public async Task WalkInVisitorIsAnsweredCheckedOutOrTimedOut()
         {
-            var store = new ApartmentSqliteStore(_company);
+            var store = new ApartmentSqliteStore(Company);
             await store.InitializeSchemaAsync();
             await store.UpsertVisitorLogAsync(new AptVisitorLog { Id = "stale", BranchId = 1, HeadId = 301, VisitorName = "Old", ApprovalStatus = "PendingResident", CheckInAt = DateTime.UtcNow.AddDays(-1).ToString("o") });
             await store.UpsertVisitorLogAsync(new AptVisitorLog { Id = "long", BranchId = 1, HeadId = 301, VisitorName = "Long", ApprovalStatus = "Approved", CheckInAt = DateTime.UtcNow.AddDays(-2).ToString("o") });

@@ -12,17 +12,8 @@ using Xunit;
 
 namespace ApartmentSecurityPlugin.Tests
 {
-    public class MaintenanceTests
+    public class MaintenanceTests : CompanyTest
     {
-        private readonly string _company = PluginApi.NewCompany();
-
-        private Task<(int Status, JToken Body)> Call(string command, object args)
-        {
-            var payload = JObject.FromObject(args);
-            payload["companyKey"] = _company;
-            return PluginApi.Call(command, payload);
-        }
-
         [Fact]
         public void ChargeRuleCoversModesThresholdAndRounding()
         {
@@ -92,7 +83,7 @@ namespace ApartmentSecurityPlugin.Tests
         [Fact]
         public async Task PostedReceiptIsAppliedToTheFlatsBills()
         {
-            var store = new ApartmentSqliteStore(_company);
+            var store = new ApartmentSqliteStore(Company);
             foreach (var period in new[] { "2026-10", "2026-11", "2026-12" })
                 await store.InsertMaintenanceBillIfNotExistsAsync(new AptMaintenanceBill { BranchId = 1, HeadId = 21, Period = period, FyYear = "2026-2027", BaseAmount = 1000, TotalAmount = 1000 });
 

@@ -45,4 +45,19 @@ namespace ApartmentSecurityPlugin.Tests
             return (result.Item1, result.Item2 == null ? JValue.CreateNull() : JToken.FromObject(result.Item2));
         }
     }
+
+    /// <summary>
+    /// A test class with a fresh database of its own: each of its calls carries its company key.
+    /// </summary>
+    public abstract class CompanyTest
+    {
+        protected readonly string Company = PluginApi.NewCompany();
+
+        protected Task<(int Status, JToken Body)> Call(string command, object args)
+        {
+            var payload = JObject.FromObject(args);
+            payload["companyKey"] = Company;
+            return PluginApi.Call(command, payload);
+        }
+    }
 }

@@ -12,22 +12,13 @@ using Xunit;
 
 namespace ApartmentSecurityPlugin.Tests
 {
-    public class RecordsTests
+    public class RecordsTests : CompanyTest
     {
-        private readonly string _company = PluginApi.NewCompany();
-
-        private Task<(int Status, JToken Body)> Call(string command, object args)
-        {
-            var payload = JObject.FromObject(args);
-            payload["companyKey"] = _company;
-            return PluginApi.Call(command, payload);
-        }
-
         [Fact]
         public async Task YearArchiveMovesFinishedRecordsAndRestoresThem()
         {
             int year = DateTime.UtcNow.Year;
-            var store = new ApartmentSqliteStore(_company);
+            var store = new ApartmentSqliteStore(Company);
             var (_, visit) = await Call("LogWalkIn", new { headId = 1, visitorName = "Kiran Rao", visitorPhone = "9811122233", vehiclePlate = "GJ05 ZZ 77" });
             string visitId = (string)visit["Id"];
             await Call("RespondWalkIn", new { id = visitId, approve = true });
@@ -50,7 +41,7 @@ namespace ApartmentSecurityPlugin.Tests
             Assert.Empty((await Call("GetIncidents", new { })).Body);
 
             var (_, years) = await Call("GetArchiveYears", new { });
-            Assert.Equal($"apartment_{_company}_{year}.db", (string)years.Single()["FileName"]);
+            Assert.Equal($"apartment_{Company}_{year}.db", (string)years.Single()["FileName"]);
             foreach (var q in new[] { "kiran", "1112", "ZZ77" })
                 Assert.Equal(visitId, (string)(await Call("SearchArchive", new { year, q })).Body.Single()["Id"]);
             Assert.Empty((await Call("SearchArchive", new { year, q = "nobody" })).Body);
@@ -108,7 +99,7 @@ namespace ApartmentSecurityPlugin.Tests
             Assert.True((bool)(await Call("VerifyPrimaryPassword", new { password = "first-pass", hash })).Body["valid"]);
             Assert.False((bool)(await Call("VerifyPrimaryPassword", new { password = "wrong", hash })).Body["valid"]);
 
-            var store = new ApartmentSqliteStore(_company);
+            var store = new ApartmentSqliteStore(Company);
             await store.InitializeSchemaAsync();
             await store.UpsertResidentAsync(new AptResident { BranchId = 1, HeadId = 1, FullName = "Owner", Phone = "9000000001", Role = "ResidentOwner", PasswordHash = hash, MustChangePassword = true });
             await store.UpsertResidentAsync(new AptResident { BranchId = 1, HeadId = 1, FullName = "Spouse", Phone = "9000000001", PasswordHash = ApartmentSqliteStore.HashPassword("other-pass") });
