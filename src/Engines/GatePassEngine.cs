@@ -176,6 +176,9 @@ namespace ApartmentSecurityPlugin.Engines
             }
         }
 
+        /// <summary>
+        /// A 32-byte AES key drawn from the OTP secret with HKDF, never the secret itself.
+        /// </summary>
         private static byte[] DeriveEncryptionKey(string secretBase64)
         {
             return HKDF.DeriveKey(HashAlgorithmName.SHA256, Convert.FromBase64String(secretBase64 ?? string.Empty), 32, null, OtpEncryptionInfo);
@@ -198,6 +201,7 @@ namespace ApartmentSecurityPlugin.Engines
             return ECDsa.Create(parameters);
         }
 
+        /// <summary>An invalid result with no pass id, for tokens whose signature does not hold.</summary>
         private static QrTokenVerification Refused(string reason)
         {
             return new QrTokenVerification { IsValid = false, Reason = reason };
