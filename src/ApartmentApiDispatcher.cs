@@ -198,6 +198,7 @@ namespace ApartmentSecurityPlugin
                     DateTimeOffset? validFrom = args["validFrom"] != null && args["validFrom"].Type != JTokenType.Null ? args["validFrom"].ToObject<DateTimeOffset?>() : null;
                     DateTimeOffset? validUntil = args["validUntil"] != null && args["validUntil"].Type != JTokenType.Null ? args["validUntil"].ToObject<DateTimeOffset?>() : null;
                     int maxUses = Math.Max(1, args.Value<int?>("maxUses") ?? 1);
+                    if (isResidentRole && !IsUnitOwned(headId)) return Tuple.Create(403, (object)new { error = true, message = "Cannot pre-approve a visitor for another unit." });
 
                     string passId = Guid.NewGuid().ToString("N");
                     DateTimeOffset from = validFrom ?? DateTimeOffset.UtcNow.AddMinutes(-5);
@@ -297,8 +298,10 @@ namespace ApartmentSecurityPlugin
                         var passes = await store.GetActiveGatePassesAsync(branchId, headIdLookup).ConfigureAwait(false);
                         matched = passes.FirstOrDefault(p =>
                         {
-                            DateTimeOffset until;
+                            DateTimeOffset from, until;
                             return GatePassEngine.VerifyOtpHash(p.Id, otp!, p.OtpHash, cfg.OtpHmacSecretBase64)
+                                && DateTimeOffset.TryParse(p.ValidFrom, out from)
+                                && from <= DateTimeOffset.UtcNow
                                 && DateTimeOffset.TryParse(p.ValidUntil, out until)
                                 && until >= DateTimeOffset.UtcNow
                                 && p.UsedCount < p.MaxUses;

@@ -49,6 +49,8 @@ namespace ApartmentSecurityPlugin.Tests
             (_, gate) = await Call("VerifyPass", new { qrToken = (string)expired["qrToken"] });
             Assert.False((bool)gate["allowed"]);
             Assert.Contains("expired", (string)gate["reason"]);
+
+            Assert.Equal(403, (await Call("PreApproveVisitor", new { headId = 201, isResidentRole = true, unitIds = new[] { 299 } })).Status);
         }
 
         [Fact]
@@ -67,6 +69,10 @@ namespace ApartmentSecurityPlugin.Tests
             (_, gate) = await Call("VerifyPass", new { headId = 202, otp });
             Assert.True((bool)gate["allowed"]);
             Assert.Equal("Asha", (string)gate["log"]["VisitorName"]);
+
+            var (_, later) = await Call("PreApproveVisitor", new { headId = 204, validFrom = DateTimeOffset.UtcNow.AddHours(1) });
+            (_, gate) = await Call("VerifyPass", new { headId = 204, otp = (string)later["otp"] });
+            Assert.False((bool)gate["allowed"]);
         }
 
         [Fact]
