@@ -149,7 +149,7 @@ namespace ApartmentSecurityPlugin
             // the schema setup targets the configured company.
             var cfg = new ApartmentConfigService().Load();
             var store = new ApartmentSqliteStore(cfg.CompanyKey);
-            store.InitializeSchemaAsync().GetAwaiter();
+            store.InitializeSchemaAsync().GetAwaiter().GetResult();
         }
 
         public void Func(dynamic paramIn)
