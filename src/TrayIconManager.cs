@@ -4,7 +4,8 @@
  * clicks do one of three things: pass a tab index or a refresh request to the service singleton,
  * open the pairing window on the dispatcher, or open the help file through the shell. Only one
  * manager is held in the static Instance, and creating a new one disposes the previous live one
- * under a lock. Dispose hides the icon and frees the icon handle made from the bitmap.
+ * under a lock. Dispose hides the icon, frees the icon handle made from the bitmap and ends the
+ * tray thread's message loop.
  */
 using System;
 using System.Diagnostics;
@@ -26,6 +27,10 @@ namespace ApartmentSecurityPlugin
         private Thread _trayThread;
         private System.Drawing.Icon _currentCustomIcon;
         private bool _disposed;
+        /// <summary>
+        /// The tray thread's Windows Forms context, so Dispose can end that thread's message loop.
+        /// </summary>
+        private SynchronizationContext _trayContext;
         /// <summary>
         /// Static, so every instance shares the one lock when Instance is swapped.
         /// </summary>
@@ -65,8 +70,8 @@ namespace ApartmentSecurityPlugin
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
             // With no WPF Application, falls back to the current thread's dispatcher.
             _wpfDispatcher = Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher;
-            // A background thread lets the process exit even though its message loop never
-            // returns.
+            // A background thread lets the process exit even when Dispose never ends its message
+            // loop.
             _trayThread = new Thread(RunTrayLoop) { IsBackground = true };
             // NotifyIcon and ContextMenuStrip need a single-threaded apartment, and the apartment
             // state must be set before Start.
@@ -94,18 +99,25 @@ namespace ApartmentSecurityPlugin
                     ApartmentSecurityService.Instance?.SendNotification(new NotificationMessage<string>("RefreshDashboard"));
                 });
 
-                _notifyIcon = new System.Windows.Forms.NotifyIcon
+                // Under the lock Dispose takes, so a manager disposed before this thread got here
+                // makes no icon that nothing would hide.
+                lock (_trayLock)
                 {
-                    Text = "InventoryPlus Apartment Security & Maintenance",
-                    ContextMenuStrip = _contextMenu,
-                    Icon = LoadTrayIcon(),
-                    Visible = true
-                };
+                    if (_disposed) return;
+                    _notifyIcon = new System.Windows.Forms.NotifyIcon
+                    {
+                        Text = "InventoryPlus Apartment Security & Maintenance",
+                        ContextMenuStrip = _contextMenu,
+                        Icon = LoadTrayIcon(),
+                        Visible = true
+                    };
+                    _trayContext = SynchronizationContext.Current;
+                }
 
                 // Double-click opens tab 1, the same index as Configuration, not tab 0.
                 _notifyIcon.DoubleClick += (s, e) => OpenDashboardTab(1);
-                // Blocks this thread pumping messages so icon and menu events are delivered; the
-                // controls above must be created on this same thread.
+                // Blocks this thread pumping messages so icon and menu events are delivered, until
+                // Dispose posts ExitThread; the controls above must be created on this same thread.
                 System.Windows.Forms.Application.Run();
             }
             catch { }
@@ -226,8 +238,11 @@ namespace ApartmentSecurityPlugin
 
         public void Dispose()
         {
-            if (_disposed) return;
-            _disposed = true;
+            lock (_trayLock)
+            {
+                if (_disposed) return;
+                _disposed = true;
+            }
 
             try
             {
@@ -248,6 +263,7 @@ namespace ApartmentSecurityPlugin
                 }
 
                 _contextMenu?.Dispose();
+                _trayContext?.Post(_ => System.Windows.Forms.Application.ExitThread(), null);
             }
             catch { }
         }
