@@ -486,7 +486,7 @@ namespace ApartmentSecurityPlugin.View
             // Runs on the thread pool so the store work stays off the UI thread. Each host staff
             // entry that matches no stored staff by id or by name gets a staff record in category
             // Staff. Then staff and today's attendance are read again so the grid reflects the
-            // additions. Any exception is swallowed.
+            // additions. Any exception is shown in the status line.
             _ = Task.Run(async () =>
             {
                 try
@@ -539,7 +539,10 @@ namespace ApartmentSecurityPlugin.View
                         await Dispatcher.InvokeAsync(() => CmbStaffName.ItemsSource = brokerList);
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    await Dispatcher.InvokeAsync(() => TxtStatus.Text = "Host staff sync error: " + ex.Message);
+                }
             });
         },
         (cashHeads, bankHeads, expHeads) =>
