@@ -1191,6 +1191,7 @@ namespace ApartmentSecurityPlugin.View
                 int fyStart = periodDate.Month >= 4 ? periodDate.Year : periodDate.Year - 1;
                 string fyYear = $"{fyStart}-{fyStart + 1}";
                 int createdCount = 0;
+                int postedCount = 0;
 
                 foreach (var u in _hostUnits)
                 {
@@ -1247,7 +1248,7 @@ namespace ApartmentSecurityPlugin.View
                             if (method != null)
                             {
                                 var postTask = method.Invoke(null, new object[] { branchId, u.HeadId, period, calc.TotalAmount, cfg.DefaultExpenseHeadId }) as Task<Tuple<bool, string>>;
-                                if (postTask != null) await postTask.ConfigureAwait(false);
+                                if (postTask != null && (await postTask.ConfigureAwait(false)).Item1) postedCount++;
                             }
                         }
                         catch { }
@@ -1256,9 +1257,9 @@ namespace ApartmentSecurityPlugin.View
 
                 await RefreshAllAsync().ConfigureAwait(false);
                 // The summary message says which path ran, based on whether an expense head is
-                // configured.
+                // configured, and counts only the journals the host reported as posted.
                 await Dispatcher.InvokeAsync(() => TxtStatus.Text = cfg.DefaultExpenseHeadId > 0
-                    ? $"Bill run for {period}: {createdCount} new flat bill(s) generated & posted to Accounts."
+                    ? $"Bill run for {period}: {createdCount} new flat bill(s) generated, {postedCount} posted to Accounts."
                     : $"Bill run for {period}: {createdCount} new flat bill(s) generated (set Default Expense/Maintenance Head in Configuration to also post Journal vouchers).");
             }
             catch (Exception ex)
