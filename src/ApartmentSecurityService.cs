@@ -374,10 +374,10 @@ namespace ApartmentSecurityPlugin
             Action<List<Dictionary<string, object>>, List<Dictionary<string, object>>, List<Dictionary<string, object>>> onLedgerHeadsLoadedRaw = null;
             if (onLedgerHeadsLoaded != null)
             {
-                // All three lists go through ParseHeadConvert, so cash, bank and expense heads are
+                // All three lists go through ParseLedgerHeads, so cash, bank and expense heads are
                 // converted by the same rules.
                 onLedgerHeadsLoadedRaw = (rawCash, rawBank, rawExp) =>
-                    onLedgerHeadsLoaded(ParseHeadConvert(rawCash), ParseHeadConvert(rawBank), ParseHeadConvert(rawExp));
+                    onLedgerHeadsLoaded(ParseLedgerHeads(rawCash), ParseLedgerHeads(rawBank), ParseLedgerHeads(rawExp));
             }
 
             Action<List<Dictionary<string, object>>> onLocationsLoadedRaw = null;
@@ -391,7 +391,7 @@ namespace ApartmentSecurityPlugin
                         foreach (var r in rawLocs)
                         {
                             // Location names fall back to an empty string rather than null, the
-                            // same as ledger head names in ParseHeadConvert.
+                            // same as ledger head names in ParseLedgerHeads.
                             locs.Add(new HostLocationOption
                             {
                                 Id = r.TryGetValue("Id", out var lid) && lid != null ? Convert.ToInt64(lid) : 0,
@@ -467,7 +467,7 @@ namespace ApartmentSecurityPlugin
         /// 0, and a missing or non-string Name becomes an empty string. For example, HeadId 7 with
         /// Name null gives HeadId 7 and Name "".
         /// </summary>
-        internal static List<HostLedgerHeadOption> ParseHeadConvert(List<Dictionary<string, object>> src)
+        internal static List<HostLedgerHeadOption> ParseLedgerHeads(List<Dictionary<string, object>> src)
         {
             var result = new List<HostLedgerHeadOption>();
             if (src == null) return result;
