@@ -185,11 +185,11 @@ namespace ApartmentSecurityPlugin.Data
                     var p = ec.ExportParameters(true);
                     // The public key is stored as a 65-byte uncompressed point: a 0x04 prefix,
                     // then 32-byte X, then 32-byte Y.
-                    byte[] spki = new byte[65];
-                    spki[0] = 0x04;
-                    Buffer.BlockCopy(Pad32(p.Q.X), 0, spki, 1, 32);
-                    Buffer.BlockCopy(Pad32(p.Q.Y), 0, spki, 33, 32);
-                    cfg.EcdsaPublicKeyBase64 = Convert.ToBase64String(spki);
+                    byte[] publicPoint = new byte[65];
+                    publicPoint[0] = 0x04;
+                    Buffer.BlockCopy(Pad32(p.Q.X), 0, publicPoint, 1, 32);
+                    Buffer.BlockCopy(Pad32(p.Q.Y), 0, publicPoint, 33, 32);
+                    cfg.EcdsaPublicKeyBase64 = Convert.ToBase64String(publicPoint);
                     cfg.EcdsaPrivateKeyBase64 = Convert.ToBase64String(Pad32(p.D));
                     changed = true;
                 }
