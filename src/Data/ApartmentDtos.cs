@@ -208,7 +208,7 @@ namespace ApartmentSecurityPlugin.Data
     }
 
     /// <summary>
-    /// SplFld1 is carried as it stands with no handling in the shown code.
+    /// SplFld1 is the host user's special field, which the dashboard reads as the user's role.
     /// </summary>
     public class HostUserSummary
     {
