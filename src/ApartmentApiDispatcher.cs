@@ -789,10 +789,8 @@ namespace ApartmentSecurityPlugin
                     string voucherNo = (args.Value<string>("voucherNo") ?? string.Empty).Trim();
                     string voucherType = (args.Value<string>("voucherType") ?? string.Empty).Trim();
                     long cashBankHeadId = args.Value<long>("cashBankHeadId");
-                    {
-                        bool ok = await store.MarkPaymentCapturePostedAsync(branchId, id, fyYear, voucherNo, voucherType, cashBankHeadId, actorId).ConfigureAwait(false);
-                        if (!ok) return Tuple.Create(400, (object)new { error = true, message = "Capture not found or already processed." });
-                    }
+                    bool ok = await store.MarkPaymentCapturePostedAsync(branchId, id, fyYear, voucherNo, voucherType, cashBankHeadId, actorId).ConfigureAwait(false);
+                    if (!ok) return Tuple.Create(400, (object)new { error = true, message = "Capture not found or already processed." });
                     await store.AppendAuditAsync(new AptAuditLog
                     {
                         BranchId = branchId,
@@ -826,10 +824,8 @@ namespace ApartmentSecurityPlugin
                 {
                     string? id = args.Value<string>("id");
                     string reason = (args.Value<string>("reason") ?? string.Empty).Trim();
-                    {
-                        bool ok = await store.MarkPaymentCaptureRejectedAsync(branchId, id, reason, actorId).ConfigureAwait(false);
-                        if (!ok) return Tuple.Create(400, (object)new { error = true, message = "Capture not found or already processed." });
-                    }
+                    bool ok = await store.MarkPaymentCaptureRejectedAsync(branchId, id, reason, actorId).ConfigureAwait(false);
+                    if (!ok) return Tuple.Create(400, (object)new { error = true, message = "Capture not found or already processed." });
                     await store.AppendAuditAsync(new AptAuditLog
                     {
                         BranchId = branchId,
